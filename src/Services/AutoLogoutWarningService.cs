@@ -1,6 +1,6 @@
 using System.Windows;
 using Plugin.Platform.Security.Views;
-using BRAVANIA.Plugin.SDK.Registration;
+using SDM.Plugin.SDK.Registration;
 
 namespace Plugin.Platform.Security.Services;
 

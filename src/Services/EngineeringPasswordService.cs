@@ -2,10 +2,10 @@ using System;
 using System.Security.Cryptography;
 using System.Text;
 using Plugin.Platform.Security.Cfg;
-using BRAVANIA.Core.Abstractions;
-using BRAVANIA.Core.Cfg;
-using BRAVANIA.Plugin.SDK;
-using BRAVANIA.Plugin.SDK.Registration;
+using SDM.Core.Abstractions;
+using SDM.Core.Cfg;
+using SDM.Plugin.SDK;
+using SDM.Plugin.SDK.Registration;
 
 namespace Plugin.Platform.Security.Services;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
-using BRAVANIA.UI.Foundation.Mvvm;
+using SDM.UI.Foundation.Mvvm;
 
 namespace Plugin.Platform.Security.ViewModels;
 

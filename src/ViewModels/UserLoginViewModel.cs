@@ -398,7 +398,7 @@ namespace Plugin.Platform.Security.ViewModels
         /// <summary>
         /// 简单命令实现
         /// </summary>
-        private sealed class SimpleCommand : ICommand
+        internal sealed class SimpleCommand : ICommand
         {
             private readonly Func<object?, Task> _execute;
             private readonly Func<object?, bool>? _canExecute;

@@ -14,6 +14,7 @@ public partial class UserEditDialog : ThemedWindow
     {
         InitializeComponent();
         DataContext = viewModel;
+        PasswordBox.PasswordChanged += (_, _) => viewModel.Password = PasswordBox.Password;
     }
 
     private void OnClose(object sender, RoutedEventArgs e) => Close();

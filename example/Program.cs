@@ -1,0 +1,73 @@
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using Microsoft.Extensions.DependencyInjection;
+using Plugin.Platform.Security;
+using Prism.Events;
+using Prism.Ioc;
+using SDM.Core.Abstractions;
+using SDM.Core.Cfg;
+using SDM.Plugin.SDK;
+using SDM.UI.Foundation.Localization;
+using SDM.UI.Foundation.Settings;
+
+namespace Security.Example;
+
+/// <summary>
+/// 宿主示例：注册宿主服务，加载 SecurityModule，运行其运行时参与器，显示其导航视图与用户管理设置页。
+/// </summary>
+internal static class Program
+{
+    [STAThread]
+    private static void Main()
+    {
+        var dataFolder = Path.Combine(AppContext.BaseDirectory, "data");
+        var hostServices = new ServiceCollection()
+            .AddSingleton<ICfgFile>(new JsonCfgFile(Path.Combine(dataFolder, "config")))
+            .AddSingleton<IStoragePathService>(new StoragePathService(dataFolder))
+            .AddSingleton<ILogService, TraceLogService>()
+            .AddSingleton<ILocalizationService, LocalizationService>()
+            .AddSingleton<IEventAggregator, EventAggregator>();
+        var container = new ServiceProviderContainer();
+        container.Populate(hostServices);
+
+        var module = new SecurityModule();
+        module.RegisterTypes(container);
+        module.OnInitialized(container);
+
+        var participants = container.Resolve<IEnumerable<ISdmRuntimeParticipant>>().ToList();
+        foreach (var participant in participants)
+        {
+            participant.InitializeAsync(CancellationToken.None).GetAwaiter().GetResult();
+            participant.StartAsync(CancellationToken.None).GetAwaiter().GetResult();
+            participant.OnApplicationReadyAsync(CancellationToken.None).GetAwaiter().GetResult();
+        }
+
+        var app = new Application();
+        var navigationView = (UIElement)container.Resolve(container.Navigation["User.Management"].View)!;
+        var userManagement = container.Resolve<IEnumerable<SettingViewRegistration>>()
+            .Single(r => r.Definition.SettingId == "Security.UserManagement");
+        var openUserManagement = new Button { Content = userManagement.Definition.SettingName, Margin = new Thickness(16) };
+        openUserManagement.Click += (_, _) => new Window
+        {
+            Title = userManagement.Definition.SettingName,
+            Width = 800,
+            Height = 500,
+            Content = userManagement.Factory(container.Resolve<IServiceProvider>())
+        }.Show();
+
+        var window = new Window
+        {
+            Title = "Plugin.Platform.Security",
+            Width = 480,
+            SizeToContent = SizeToContent.Height,
+            Content = new StackPanel { Children = { navigationView, openUserManagement } }
+        };
+        window.Closed += (_, _) =>
+        {
+            foreach (var participant in participants)
+                participant.StopAsync(CancellationToken.None).GetAwaiter().GetResult();
+        };
+        app.Run(window);
+    }
+}

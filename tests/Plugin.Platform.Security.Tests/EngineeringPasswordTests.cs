@@ -1,0 +1,32 @@
+using Plugin.Platform.Security.Cfg;
+using Plugin.Platform.Security.Services;
+using Xunit;
+
+namespace Plugin.Platform.Security.Tests;
+
+public sealed class EngineeringPasswordTests
+{
+    [Fact]
+    public async Task Password_IsSetVerifiedChangedWithTheOldOneAndAudited()
+    {
+        using var host = new TestHost();
+        var service = new DefaultEngineeringPasswordService(host.Cfg, host.Audit, host.Session);
+
+        Assert.False(service.IsConfigured);
+        Assert.False(service.Verify("anything"));
+        Assert.True(service.TryChangePassword(null, "eng-1"));
+        Assert.True(service.Verify("eng-1"));
+        Assert.False(service.Verify("eng-2"));
+
+        Assert.False(service.TryChangePassword("wrong", "eng-2"));
+        Assert.True(service.TryChangePassword("eng-1", "eng-2"));
+        Assert.True(service.Verify("eng-2"));
+        Assert.False(service.Verify("eng-1"));
+
+        var stored = host.Cfg.LoadSection<SecurityEngineeringPasswordOptions>("Security.json", "EngineeringPassword").PasswordHash;
+        Assert.Equal(EngineeringPasswordHasher.Hash("eng-2"), stored);
+        var verifies = (await host.Audit.QueryAsync(action: "EngineeringModeEnter")).Select(e => e.Result.ToString());
+        Assert.Equal(4, verifies.Count(r => r == "Failure"));
+        Assert.Equal(3, verifies.Count(r => r == "Success"));
+    }
+}
