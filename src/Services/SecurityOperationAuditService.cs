@@ -287,8 +287,8 @@ public sealed class SecurityOperationAuditService : ISecurityAuditService
                             continue;
                         }
 
-                        // If the transaction rolls back, _lastHash may still hold a hash from a
-                        // row that was not kept.
+                        // A rollback drops these rows, so the catch below clears _lastHash and the
+                        // chain head is read again from the table.
                         InsertLocked(conn, entry);
                         imported++;
                     }
@@ -308,6 +308,7 @@ public sealed class SecurityOperationAuditService : ISecurityAuditService
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or SQLiteException)
         {
+            lock (_gate) _lastHash = null;
             _logger.Warn($"[SecurityAudit] 旧审计导入失败（保留原文件，下次启动重试）: {ex.Message}");
         }
     }

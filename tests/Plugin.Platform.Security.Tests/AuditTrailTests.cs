@@ -69,4 +69,21 @@ public sealed class AuditTrailTests
         Assert.True(File.Exists(Path.Combine(legacy, "audit_1.csv.imported")));
         Assert.False(File.Exists(Path.Combine(legacy, "audit_1.csv")));
     }
+
+    [Fact]
+    public void FailedLegacyImport_KeepsTheFilesAndLeavesTheChainValid()
+    {
+        var folder = Directory.CreateTempSubdirectory("security-tests").FullName;
+        var legacy = Path.Combine(folder, "History", "SecurityAudit");
+        Directory.CreateDirectory(legacy);
+        File.WriteAllLines(Path.Combine(legacy, "audit_1.csv"), ["header", "2024-01-01 08:00:00,op1,User.Login,Session,Success,ok"]);
+        // An unreadable second file makes the import roll back after the first file's rows.
+        File.CreateSymbolicLink(Path.Combine(legacy, "audit_2.csv"), Path.Combine(legacy, "missing.csv"));
+
+        var audit = new SecurityOperationAuditService(new TraceLogService(), new StoragePathService(folder));
+        audit.Log(Entry(DateTime.Now, "admin", "User.Login"));
+
+        Assert.Equal((true, null), audit.VerifyChain());
+        Assert.True(File.Exists(Path.Combine(legacy, "audit_1.csv")));
+    }
 }
