@@ -3,18 +3,21 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Extensions.DependencyInjection;
 using Plugin.Platform.Security;
+using Plugin.Platform.Security.ViewModels;
+using Plugin.Platform.Security.Views;
 using Prism.Events;
 using Prism.Ioc;
 using SDM.Core.Abstractions;
 using SDM.Core.Cfg;
 using SDM.Plugin.SDK;
+using SDM.Plugin.SDK.Navigation;
 using SDM.UI.Foundation.Localization;
 using SDM.UI.Foundation.Settings;
 
 namespace Security.Example;
 
 /// <summary>
-/// 宿主示例：注册宿主服务，加载 SecurityModule，运行其运行时参与器，显示其导航视图与用户管理设置页。
+/// 宿主示例：注册宿主服务，加载 SecurityModule，运行其运行时参与器，显示登录视图、用户管理设置页与用户管理工作区任务的导航视图。
 /// </summary>
 internal static class Program
 {
@@ -44,7 +47,16 @@ internal static class Program
         }
 
         var app = new Application();
-        var navigationView = (UIElement)container.Resolve(container.Navigation["User.Management"].View)!;
+        var loginView = new UserLoginView(container.Resolve<UserLoginViewModel>());
+        var usersTask = container.Resolve<WorkspaceTaskDefinition>();
+        var openUsersTask = new Button { Content = usersTask.ViewId, Margin = new Thickness(16, 0, 16, 16) };
+        openUsersTask.Click += (_, _) => new Window
+        {
+            Title = usersTask.ViewId,
+            Width = 800,
+            Height = 500,
+            Content = container.Resolve(container.Navigation[usersTask.ViewId].View)
+        }.Show();
         var userManagement = container.Resolve<IEnumerable<SettingViewRegistration>>()
             .Single(r => r.Definition.SettingId == "Security.UserManagement");
         var openUserManagement = new Button { Content = userManagement.Definition.SettingName, Margin = new Thickness(16) };
@@ -61,7 +73,7 @@ internal static class Program
             Title = "Plugin.Platform.Security",
             Width = 480,
             SizeToContent = SizeToContent.Height,
-            Content = new StackPanel { Children = { navigationView, openUserManagement } }
+            Content = new StackPanel { Children = { loginView, openUserManagement, openUsersTask } }
         };
         window.Closed += (_, _) =>
         {

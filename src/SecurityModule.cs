@@ -130,7 +130,7 @@ public class SecurityModule : IModule
 
     private void ConfigurePrism(IContainerRegistry containerRegistry)
     {
-        containerRegistry.RegisterForNavigation<UserLoginView, UserLoginViewModel>("User.Management");
+        containerRegistry.RegisterForNavigation<UserManagementView, UserManagementViewModel>("User.Management");
 
         containerRegistry.RegisterDialog<OperationJustificationDialog, OperationJustificationDialogViewModel>(
             "SDM.Dialog.OperationJustification");

@@ -117,15 +117,31 @@ public sealed class DefaultEngineeringPasswordService : IEngineeringPasswordServ
     }
 }
 
+/// <summary>
+/// 密码哈希：加盐 PBKDF2-SHA256，存为 "pbkdf2$迭代次数$盐$哈希"；旧文件中的无盐 SHA-256 Base64 仍可校验。
+/// </summary>
 internal static class EngineeringPasswordHasher
 {
-    public static string Hash(string password)
-    {
-        using var sha = SHA256.Create();
-        var bytes = sha.ComputeHash(Encoding.UTF8.GetBytes(password));
-        return Convert.ToBase64String(bytes);
-    }
+    private const int Iterations = 600_000;
+
+    public static string Hash(string password) => Hash(password, RandomNumberGenerator.GetBytes(16), Iterations);
 
     public static bool Verify(string password, string storedHash)
-        => !string.IsNullOrEmpty(storedHash) && Hash(password) == storedHash;
+    {
+        if (string.IsNullOrEmpty(storedHash))
+            return false;
+
+        var parts = storedHash.Split('$');
+        var candidate = parts.Length == 4 && parts[0] == "pbkdf2"
+            ? Hash(password, Convert.FromBase64String(parts[2]), int.Parse(parts[1]))
+            : Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(password)));
+        // Constant-time, so the comparison leaks nothing of how much of the hash matched.
+        return CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(candidate), Encoding.UTF8.GetBytes(storedHash));
+    }
+
+    private static string Hash(string password, byte[] salt, int iterations)
+    {
+        var bytes = Rfc2898DeriveBytes.Pbkdf2(password, salt, iterations, HashAlgorithmName.SHA256, 32);
+        return $"pbkdf2${iterations}${Convert.ToBase64String(salt)}${Convert.ToBase64String(bytes)}";
+    }
 }

@@ -29,6 +29,8 @@ public sealed class UserAutoLogoutMonitor : IDisposable
     private bool _running;
     private bool _warningActive;
     private bool _timeoutRequested;
+    /// <summary>Bumped at every login and logout, so a countdown can tell that its session ended.</summary>
+    private int _sessionGeneration;
     private Action? _onIdleTimeout;
     private AutoLogoutWarningService? _warningPresenter;
 
@@ -90,6 +92,7 @@ public sealed class UserAutoLogoutMonitor : IDisposable
             _warningActive = false;
             _timeoutRequested = false;
             _running = true;
+            _sessionGeneration++;
             if (!DisableBackgroundTimer)
             {
                 _timer ??= new Timer(OnTick, null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
@@ -110,6 +113,7 @@ public sealed class UserAutoLogoutMonitor : IDisposable
             _running = false;
             _warningActive = false;
             _timeoutRequested = false;
+            _sessionGeneration++;
             // The timer is only paused, not disposed, so the next login can restart it.
             _timer?.Change(Timeout.Infinite, Timeout.Infinite);
         }
@@ -131,6 +135,7 @@ public sealed class UserAutoLogoutMonitor : IDisposable
         AutoLogoutWarningService? warningPresenter = null;
         var warningSeconds = 0;
         var enteredWarning = false;
+        var generation = 0;
         Action? cancelCallback;
         lock (_gate)
         {
@@ -160,6 +165,7 @@ public sealed class UserAutoLogoutMonitor : IDisposable
                 warningSeconds = UserAutoLogoutRules.ResolveWarningSeconds(
                     policy.IdleTimeoutMinutes, policy.IdleWarningSeconds);
                 warningPresenter = _warningPresenter;
+                generation = _sessionGeneration;
             }
         }
 
@@ -193,8 +199,8 @@ public sealed class UserAutoLogoutMonitor : IDisposable
 
         try
         {
-            // ShowCountdown may block for the whole countdown; a login event during that time can
-            // clear the flags, which is checked again below.
+            // ShowCountdown may block for the whole countdown; a login or logout during that time
+            // clears the flags and bumps the generation, which is checked again below.
             var shouldCancel = warningPresenter.ShowCountdown(warningSeconds, _lastInput);
             if (shouldCancel)
             {
@@ -216,9 +222,9 @@ public sealed class UserAutoLogoutMonitor : IDisposable
 
         lock (_gate)
         {
-            // A logout or a new timeout during the countdown has already handled this, so the
-            // callback is not run twice.
-            if (_timeoutRequested || _onIdleTimeout == null)
+            // A logout, a new login or a timeout during the countdown has already handled this, so
+            // the callback is not run twice and never ends a later session.
+            if (_timeoutRequested || generation != _sessionGeneration || _onIdleTimeout == null)
             {
                 _warningActive = false;
                 return;

@@ -30,7 +30,11 @@ namespace Plugin.Platform.Security.ViewModels
         public string Mode
         {
             get => _mode;
-            set => SetProperty(ref _mode, value);
+            set
+            {
+                if (SetProperty(ref _mode, value))
+                    OnPropertyChanged(nameof(ModeText));
+            }
         }
 
         /// <summary>

@@ -187,11 +187,12 @@ namespace Plugin.Platform.Security.ViewModels
             get => _isLoading;
             private set
             {
-                // Re-evaluates LoginCommand only when the value actually changes, so the button is
-                // greyed out while a login is running.
+                // Re-evaluates both login commands only when the value actually changes, so their
+                // buttons are greyed out while a login is running.
                 if (SetProperty(ref _isLoading, value))
                 {
                     (LoginCommand as SimpleCommand)?.RaiseCanExecuteChanged();
+                    (CardLoginCommand as SimpleCommand)?.RaiseCanExecuteChanged();
                 }
             }
         }

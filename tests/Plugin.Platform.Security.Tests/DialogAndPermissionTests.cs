@@ -47,10 +47,16 @@ public sealed class DialogAndPermissionTests
     }
 
     [Fact]
-    public void ExceptionMode_ShowsDenyOnlyForDenyInAnyCase()
+    public void ExceptionMode_ShowsDenyOnlyForDenyInAnyCaseAndNotifiesTheText()
     {
         Assert.Equal("拒绝", new PermissionExceptionViewModel { Mode = "dENY" }.ModeText);
         Assert.Equal("允许", new PermissionExceptionViewModel { Mode = "Allow" }.ModeText);
         Assert.Equal("允许", new PermissionExceptionViewModel { Mode = "Denied" }.ModeText);
+
+        var row = new PermissionExceptionViewModel();
+        var changed = new List<string?>();
+        row.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+        row.Mode = "Deny";
+        Assert.Contains(nameof(PermissionExceptionViewModel.ModeText), changed);
     }
 }

@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+using System.Text;
 using Plugin.Platform.Security.Cfg;
 using Plugin.Platform.Security.Services;
 using Xunit;
@@ -24,7 +26,11 @@ public sealed class EngineeringPasswordTests
         Assert.False(service.Verify("eng-1"));
 
         var stored = host.Cfg.LoadSection<SecurityEngineeringPasswordOptions>("Security.json", "EngineeringPassword").PasswordHash;
-        Assert.Equal(EngineeringPasswordHasher.Hash("eng-2"), stored);
+        // Salted: the same password never hashes to the same text, and no plain SHA-256 is stored.
+        Assert.NotEqual(EngineeringPasswordHasher.Hash("eng-2"), stored);
+        Assert.NotEqual(Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes("eng-2"))), stored);
+        // A plain SHA-256 hash from an older file still verifies.
+        Assert.True(EngineeringPasswordHasher.Verify("eng-1", Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes("eng-1")))));
         var verifies = (await host.Audit.QueryAsync(action: "EngineeringModeEnter")).Select(e => e.Result.ToString());
         Assert.Equal(4, verifies.Count(r => r == "Failure"));
         Assert.Equal(3, verifies.Count(r => r == "Success"));

@@ -1,5 +1,6 @@
 using Plugin.Platform.Security.Cfg;
 using Plugin.Platform.Security.Services;
+using SDM.Core.Abstractions;
 using Xunit;
 
 namespace Plugin.Platform.Security.Tests;
@@ -41,6 +42,23 @@ public sealed class IdleLogoutTests
         await host.Session.LogoutAsync();
         host.Reader.Now += 600_000;
         host.Monitor.PollForTests();
+        Assert.Empty(await host.AuditActionsAsync("User.IdleLogout"));
+    }
+
+    [Fact]
+    public async Task LoginDuringTheCountdown_IsNotEndedWhenTheCountdownCloses()
+    {
+        using var host = await TestHost.StartAsync(new SecurityPolicyOptions { IdleTimeoutMinutes = 1, IdleWarningSeconds = 10 });
+        // The countdown dialog can't open here, so the monitor warns and ends the countdown; the
+        // user logs in again meanwhile.
+        var log = new WarnLog(() => host.Session.LoginWithPolicyAsync("admin", "admin").Wait());
+        using var monitor = new UserAutoLogoutMonitor(host.Reader, host.Cfg, log, host.Events) { DisableBackgroundTimer = true };
+        monitor.Configure(host.Session.LogoutForIdleTimeout, new AutoLogoutWarningService());
+        await host.Session.LoginWithPolicyAsync("admin", "admin");
+
+        host.Reader.Now += 50_000;
+        monitor.PollForTests();
+        Assert.True(host.Session.IsLoggedIn);
         Assert.Empty(await host.AuditActionsAsync("User.IdleLogout"));
     }
 
@@ -87,5 +105,12 @@ public sealed class IdleLogoutTests
         Assert.True(PasswordExpiryRules.IsExpired(null, 90, now));
         Assert.False(PasswordExpiryRules.IsExpired(now.AddDays(-90), 90, now));
         Assert.True(PasswordExpiryRules.IsExpired(now.AddDays(-90).AddTicks(-1), 90, now));
+    }
+
+    private sealed class WarnLog(Action onWarn) : ILogService
+    {
+        public void Info(string message) { }
+
+        public void Warn(string message) => onWarn();
     }
 }
