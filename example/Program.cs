@@ -49,24 +49,11 @@ internal static class Program
         var app = new Application();
         var loginView = new UserLoginView(container.Resolve<UserLoginViewModel>());
         var usersTask = container.Resolve<WorkspaceTaskDefinition>();
-        var openUsersTask = new Button { Content = usersTask.ViewId, Margin = new Thickness(16, 0, 16, 16) };
-        openUsersTask.Click += (_, _) => new Window
-        {
-            Title = usersTask.ViewId,
-            Width = 800,
-            Height = 500,
-            Content = container.Resolve(container.Navigation[usersTask.ViewId].View)
-        }.Show();
+        var openUsersTask = OpenInWindow(usersTask.ViewId, () => container.Resolve(container.Navigation[usersTask.ViewId].View));
         var userManagement = container.Resolve<IEnumerable<SettingViewRegistration>>()
             .Single(r => r.Definition.SettingId == "Security.UserManagement");
-        var openUserManagement = new Button { Content = userManagement.Definition.SettingName, Margin = new Thickness(16) };
-        openUserManagement.Click += (_, _) => new Window
-        {
-            Title = userManagement.Definition.SettingName,
-            Width = 800,
-            Height = 500,
-            Content = userManagement.Factory(container.Resolve<IServiceProvider>())
-        }.Show();
+        var openUserManagement = OpenInWindow(
+            userManagement.Definition.SettingName, () => userManagement.Factory(container.Resolve<IServiceProvider>()));
 
         var window = new Window
         {
@@ -81,5 +68,13 @@ internal static class Program
                 participant.StopAsync(CancellationToken.None).GetAwaiter().GetResult();
         };
         app.Run(window);
+    }
+
+    /// <summary>一个按钮：点击时在新窗口中显示 content 创建的内容。</summary>
+    private static Button OpenInWindow(string title, Func<object?> content)
+    {
+        var button = new Button { Content = title, Margin = new Thickness(16) };
+        button.Click += (_, _) => new Window { Title = title, Width = 800, Height = 500, Content = content() }.Show();
+        return button;
     }
 }

@@ -26,11 +26,12 @@ public sealed class EngineeringPasswordTests
         Assert.False(service.Verify("eng-1"));
 
         var stored = host.Cfg.LoadSection<SecurityEngineeringPasswordOptions>("Security.json", "EngineeringPassword").PasswordHash;
-        // Salted: the same password never hashes to the same text, and no plain SHA-256 is stored.
+        // Salted: the same password never hashes to the same text, and no plain SHA-256 is stored,
+        // though a plain SHA-256 hash from an older file still verifies.
+        var plainSha256 = Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes("eng-2")));
         Assert.NotEqual(EngineeringPasswordHasher.Hash("eng-2"), stored);
-        Assert.NotEqual(Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes("eng-2"))), stored);
-        // A plain SHA-256 hash from an older file still verifies.
-        Assert.True(EngineeringPasswordHasher.Verify("eng-1", Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes("eng-1")))));
+        Assert.NotEqual(plainSha256, stored);
+        Assert.True(EngineeringPasswordHasher.Verify("eng-2", plainSha256));
         var verifies = (await host.Audit.QueryAsync(action: "EngineeringModeEnter")).Select(e => e.Result.ToString());
         Assert.Equal(4, verifies.Count(r => r == "Failure"));
         Assert.Equal(3, verifies.Count(r => r == "Success"));
