@@ -136,7 +136,6 @@ public sealed class UserAutoLogoutMonitor : IDisposable
         var warningSeconds = 0;
         var enteredWarning = false;
         var generation = 0;
-        Action? cancelCallback;
         lock (_gate)
         {
             // _timeoutRequested makes the callback fire at most once per login; nothing is done
@@ -233,10 +232,10 @@ public sealed class UserAutoLogoutMonitor : IDisposable
             _timeoutRequested = true;
             _running = false;
             _warningActive = false;
-            cancelCallback = _onIdleTimeout;
+            timeoutCallback = _onIdleTimeout;
         }
 
-        InvokeTimeout(cancelCallback);
+        InvokeTimeout(timeoutCallback);
     }
 
     private void InvokeTimeout(Action timeoutCallback)
