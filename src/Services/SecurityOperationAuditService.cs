@@ -325,7 +325,7 @@ public sealed class SecurityOperationAuditService : ISecurityAuditService
 
         var entry = new SecurityAuditEntry
         {
-            Timestamp = DateTime.TryParseExact(parts[0], LegacyDateFormat, System.Globalization.CultureInfo.InvariantCulture, DateTimeStyles.None, out var ts)
+            Timestamp = DateTime.TryParseExact(parts[0], LegacyDateFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out var ts)
                 ? ts
                 : DateTime.MinValue,
             Username = UnescapeCsv(parts[1]),
