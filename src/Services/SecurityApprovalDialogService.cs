@@ -1,7 +1,6 @@
 using Plugin.Platform.Security.Models;
 using Plugin.Platform.Security.Views;
 using SDM.Plugin.SDK.Registration;
-using Window = System.Windows.Window;
 
 namespace Plugin.Platform.Security.Services;
 
